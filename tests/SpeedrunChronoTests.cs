@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using HarmonyLib;
 using Stubs;
 using TMPro;
 using UnityEngine;
@@ -61,5 +62,147 @@ public class SpeedrunChronoTests : IDisposable
 
         Assert.Contains("Pause key: " + shownKey + Environment.NewLine, log.ToString());
         Assert.Equal("00:02.500", Chrono);
+    }
+
+    [Fact]
+    public void TimeARun_CountsPastAnHourAndKeepsTheTimeOnLaterRounds()
+    {
+        Load("");
+        gameManager.SvStartRound();
+        Assert.Equal("00:00.000", Chrono);
+
+        Frames.Wait(3725.5f);
+        gameManager.SvStartRound();
+        Frames.Wait(0.5f);
+
+        Assert.Equal("62:06.000", Chrono);
+    }
+
+    [Fact]
+    public void StartMessage_NamesThePauseKeyForSevenSeconds()
+    {
+        Load("");
+        gameManager.SvStartRound();
+        Frames.Wait(6.5f);
+
+        Assert.Equal("The key to pause/resume the timer is ², and you can change it in the settings.", Message);
+
+        Frames.Wait(0.5f);
+
+        Assert.Null(Message);
+        Assert.NotNull(Chrono);
+    }
+
+    [Fact]
+    public void PauseKey_FreezesAndResumesTheChronoOnlyOnceARoundStarted()
+    {
+        Load("");
+        Frames.Press(KeyCode.BackQuote);
+        Assert.DoesNotContain("Timer paused.", log.ToString());
+
+        gameManager.SvStartRound();
+        Frames.Wait(1f);
+        Frames.Press(KeyCode.BackQuote);
+        Frames.Wait(1f);
+        Assert.Equal("00:01.000 [PAUSED]", Chrono);
+
+        Frames.Press(KeyCode.BackQuote);
+        Frames.Wait(1f);
+        Assert.Equal("00:02.000", Chrono);
+    }
+
+    [Fact]
+    public void Restart_RemovesTheChronoAndMessageAndTheNextRoundStartsFromZero()
+    {
+        Load("");
+        gameManager.SvStartRound();
+        Frames.Wait(2f);
+        gameManager.RestartGame();
+
+        Assert.Null(Chrono);
+        Assert.Null(Message);
+
+        gameManager.SvStartRound();
+
+        Assert.Equal("00:00.000", Chrono);
+        Assert.NotNull(Message);
+    }
+
+    [Fact]
+    public void SettingsWindow_OpensAndClosesWithF8OrClose()
+    {
+        Load("P");
+        Frames.Press(KeyCode.F8);
+        Assert.Equal(new[] { "Current key: P", "[Change Key]", "[Reset to ²]", "[Close]" }, Frames.Drawn.Where(drawn => drawn.StartsWith("[") || drawn.StartsWith("Current")));
+
+        Frames.Press(KeyCode.F8);
+        Assert.Empty(Frames.Drawn);
+
+        Frames.Press(KeyCode.F8);
+        Frames.Click("Close");
+        Assert.Empty(Frames.Drawn);
+    }
+
+    [Fact]
+    public void Rebind_SavesTheNextKeyAndEscapeCancelOrResetLeaveOrRestoreIt()
+    {
+        Load("");
+        Frames.Press(KeyCode.F8);
+        Frames.Click("Change Key");
+        Frames.Press(KeyCode.F8);
+        Assert.Contains("Press a key...", Frames.Drawn);
+
+        Frames.Press(KeyCode.Escape);
+        Assert.Contains("Current key: ²", Frames.Drawn);
+
+        Frames.Click("Change Key");
+        Frames.Click("Cancel");
+        Assert.Contains("Current key: ²", Frames.Drawn);
+
+        Frames.Click("Change Key");
+        Frames.Press(KeyCode.P);
+        Assert.Contains("Current key: P", Frames.Drawn);
+        Assert.Equal("P", PlayerPrefs.GetString(SavedKeyName, ""));
+
+        gameManager.SvStartRound();
+        Frames.Press(KeyCode.P);
+        Assert.Equal("00:00.000 [PAUSED]", Chrono);
+
+        Frames.Click("Reset to ²");
+        Assert.Contains("Current key: ²", Frames.Drawn);
+        Assert.Equal("BackQuote", PlayerPrefs.GetString(SavedKeyName, ""));
+    }
+
+    [Fact]
+    public void GameFont_IsTakenFromAPawnsNameLabelWhenOneExists()
+    {
+        Load("");
+        gameManager.SvStartRound();
+        Assert.DoesNotContain("Could not get game font", log.ToString());
+        gameManager.RestartGame();
+
+        PawnView pawn = new GameObject("Pawn").AddComponent<PawnView>();
+        pawn.PlayerNameText = pawn.gameObject.AddComponent<TextMeshProUGUI>();
+        pawn.PlayerNameText.font = new TMP_FontAsset { name = "PawnFont" };
+        gameManager.SvStartRound();
+
+        Assert.Equal("PawnFont", Text("ChronoText").font.name);
+        Assert.Equal("PawnFont", Text("MessageText").font.name);
+    }
+
+    [Fact]
+    public void Unload_RemovesThePatchesTheChronoAndTheMessage()
+    {
+        Load("");
+        gameManager.SvStartRound();
+        UnityEngine.Object.Destroy(pluginObject);
+
+        Assert.Null(Chrono);
+        Assert.Null(Message);
+
+        gameManager.SvStartRound();
+
+        Assert.Null(Chrono);
+        Assert.Empty(Harmony.GetPatchInfo(AccessTools.Method(typeof(GameManager), "SvStartRound")).Postfixes);
     }
 }
