@@ -40,6 +40,9 @@ public class SpeedrunChrono : BaseUnityPlugin
     // F8 GUI
     private bool guiInitialized = false;
 
+    // Kept between frames so the window stays where the player drags it; centred on first open.
+    private Rect settingsWindowRect;
+
     private GUIStyle windowStyle;
     private GUIStyle titleStyle;
     private GUIStyle normalStyle;
@@ -499,15 +502,18 @@ public class SpeedrunChrono : BaseUnityPlugin
         float width = 520f;
         float height = 330f;
 
-        Rect windowRect = new Rect(
-            (Screen.width - width) / 2f,
-            (Screen.height - height) / 2f,
-            width,
-            height
-        );
+        if (settingsWindowRect.width == 0f)
+        {
+            settingsWindowRect = new Rect(
+                (Screen.width - width) / 2f,
+                (Screen.height - height) / 2f,
+                width,
+                height
+            );
+        }
 
         // Fixed window ID; GUI uses it to keep this window's state between frames.
-        GUI.ModalWindow(987654, windowRect, DrawSettingsWindow, "Speedrun Chrono");
+        settingsWindowRect = GUI.ModalWindow(987654, settingsWindowRect, DrawSettingsWindow, "Speedrun Chrono");
     }
 
     private void HandleKeyCapture()
